@@ -137,7 +137,6 @@ internal sealed class SetupForm : System.Windows.Forms.Form
         using var dialog = new System.Windows.Forms.FolderBrowserDialog
         {
             Description = "Select the folder containing ProScore.exe",
-            UseDescriptionForTitle = true,
             SelectedPath = System.IO.Directory.Exists(_path.Text) ? _path.Text : "C:\\"
         };
 
