@@ -9,6 +9,7 @@ internal sealed class SetupForm : System.Windows.Forms.Form
     private readonly System.Windows.Forms.Label _status = new();
     private readonly System.Windows.Forms.CheckBox _licenseConfirmation = new();
     private readonly System.Windows.Forms.Button _install = new();
+    private bool _installing;
 
     public SetupForm()
     {
@@ -161,7 +162,7 @@ internal sealed class SetupForm : System.Windows.Forms.Form
     /// still reflects the folder as it is now.
     /// </summary>
     private void UpdateInstallEnabled() =>
-        _install.Enabled = _licenseConfirmation.Checked
+        _install.Enabled = !_installing && _licenseConfirmation.Checked
             && InstallerEngine.ValidateProScore(_path.Text).IsValid;
 
     private async Task InstallAsync()
@@ -175,6 +176,7 @@ internal sealed class SetupForm : System.Windows.Forms.Form
             return;
         }
 
+        _installing = true;
         _install.Enabled = false;
         _status.Text = "Installing PelneNo Companion server files…";
         UseWaitCursor = true;
@@ -196,6 +198,7 @@ internal sealed class SetupForm : System.Windows.Forms.Form
         finally
         {
             UseWaitCursor = false;
+            _installing = false;
             // Recomputed rather than set to true, so the button stays off if the box is unchecked
             // or the folder no longer validates.
             UpdateInstallEnabled();
